@@ -1,7 +1,6 @@
 using System;
 using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
-using CTD_Proc;
 using System.Text;
 
 namespace CPF

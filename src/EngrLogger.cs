@@ -6,7 +6,6 @@ namespace CPF
     using System.IO;
     using System.Threading;
     using Microsoft.SPOT.IO;
-    using GHI.Hardware;
     using GHI.IO.Storage;
 
     /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using Microsoft.SPOT;
 using System.IO.Ports;
-using StructQueue;
+using static CPF.StructQueue;
 using System.Text;
 
 namespace CPF

@@ -1,6 +1,6 @@
 using Microsoft.SPOT;
 using System.Text;
-using StructQueue;
+using static CPF.StructQueue;
 
 namespace CPF
 {

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Text;
 using Microsoft.SPOT;             
 using Microsoft.SPOT.Hardware;     
-using StructQueue;
+using static CPF.StructQueue;
 public class PTH
 {
     

@@ -8,6 +8,7 @@ using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
 
 using GHI.Processor;
+using MissionClass;
 
 using Math = System.Math;
 

@@ -9,7 +9,7 @@ using System.Text;
 using System.Threading;
 using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
-using StructQueue;
+using static CPF.StructQueue;
 using MissionClass;
 
 namespace CPF

@@ -1,5 +1,6 @@
 using Microsoft.SPOT;
 using System.Text;
+using MissionClass;
 
 namespace CPF
 {
