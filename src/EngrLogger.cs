@@ -457,7 +457,8 @@ namespace CPF
 
                 }
 
-
+                // Byte-array text is decoded whole, trailing zeros and all; they are left out.
+                sbWrite.Replace("\0", "");
                 if (SDMounted || USBMounted)
                 {
                     // Embedded CR and LF are flattened before the CRLF row terminator is added, so
@@ -596,7 +597,7 @@ namespace CPF
 
             fileName.Clear();
             fileName.Append(sdVol.RootDirectory);
-            fileName.Append(@"\");
+            fileName.Append(Path.DirectorySeparatorChar);
             // The fields are not zero-padded, so names differ in length and do not sort by time.
             // Two opens within the same second reuse the same name.
             fileName.Append(timeNow.Year.ToString());

@@ -181,6 +181,8 @@ namespace CPF
             sbTemp.Append(datfnx.CTDprof);
             sbTemp.Append(UTF8Encoding.UTF8.GetChars(Program.pubxByteArray));
 
+            // The byte arrays are decoded whole; their trailing zeros are left out of the message.
+            sbTemp.Replace("\0", "");
             Debug.Print(DateTime.Now + "SBDWT message = " + sbTemp.ToString());
 
             // The byte count passed is the character count, so a non-ASCII character in any field
@@ -645,9 +647,10 @@ namespace CPF
                                 Program.SBDI.mtLength = ((Program.SBDI.mtLength * 10) + (inBytes[location] - 48));
                             break;
                         case 5:
-                            // The last field ends at CR, LF, space or NUL. After that comma is 6,
-                            // no case matches, and the remaining bytes are ignored.
-                            if (inBytes[location] == 0x0a || inBytes[location] == 0x0d || inBytes[location] == 0x20 || inBytes[location] == 0x00)
+                            // The last field ends at CR, LF, NUL or a space after it (the space
+                            // after its comma is skipped). After that comma is 6, no case matches,
+                            // and the remaining bytes are ignored.
+                            if (inBytes[location] == 0x0a || inBytes[location] == 0x0d || (inBytes[location] == 0x20 && inBytes[location - 1] != 0x2c) || inBytes[location] == 0x00)
                                 comma++;// terminator
                             else if (inBytes[location] >= 0x30 && inBytes[location] <= 0x39)
                                 Program.SBDI.mtQueued = ((Program.SBDI.mtQueued * 10) + (inBytes[location] - 48));

@@ -2290,7 +2290,7 @@ namespace CPF
                 Utils.getField(consoleCommandMessage, token, i, ref tempArray);
                 tempSB.Clear();
                 tempSB.Append('$');
-                tempSB.Append(Encoding.UTF8.GetChars(tempArray));
+                tempSB.Append(Encoding.UTF8.GetChars(tempArray, 0, Array.IndexOf(tempArray, (byte)0)));
                 tempSB.Append('\r');
                 Debug.Print("Field " + i.ToString() + " = " + tempSB.ToString());
                 Array.Copy(Encoding.UTF8.GetBytes(tempSB.ToString()), tempArray, tempSB.Length);

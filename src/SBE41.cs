@@ -417,7 +417,7 @@ namespace CPF
 				}
         else
         {
-          SBE41Timer.Change(0, 10000);
+          SBE41Timer.Change(10000, 10000);
           SBE41TimerStopped = false;
         }
       }
@@ -428,14 +428,14 @@ namespace CPF
           case 0:
             sendFastPressure();
             timerState = 1;
-            // Change(0, period) fires right away and then every period. Each state replaces the
+            // Change(period, period) fires once the step's time is up. Each state replaces the
             // period before the next tick arrives.
-            SBE41Timer.Change(0, 1000);
+            SBE41Timer.Change(1000, 1000);
             break;
           case 1:
             sendCRLF();
             timerState = 2;
-            SBE41Timer.Change(0, 500);
+            SBE41Timer.Change(500, 500);
             break;
           case 2:
             timerState = 0;
@@ -451,7 +451,7 @@ namespace CPF
             }
             else
             {
-							SBE41Timer.Change(0, 1500);
+							SBE41Timer.Change(1500, 1500);
 							SBE41TimerStopped = false;
             }
             break;
@@ -626,7 +626,7 @@ namespace CPF
       int delimIndex = 0;
       int deciIndex = 0;
 
-      indexOfNull = Array.IndexOf(inBytes, 0);
+      indexOfNull = Array.IndexOf(inBytes, (byte)0);
 
       // The CR must sit at index 8 or later and the LF at index 9 or later, so a short or cut-off
       // line gives NaN rather than a wrong value.
@@ -636,8 +636,8 @@ namespace CPF
         inSB.Append(Encoding.UTF8.GetChars(inBytes));
         try
         {
-          indexOfCR = Array.IndexOf(inBytes, 0x0d);
-          indexOfLF = Array.IndexOf(inBytes, 0x0a);
+          indexOfCR = Array.IndexOf(inBytes, (byte)0x0d);
+          indexOfLF = Array.IndexOf(inBytes, (byte)0x0a);
           if (indexOfCR >= 8 && indexOfLF >= 9)
           {
             // CR and LF become NUL characters instead of being removed, so the string length and
@@ -674,7 +674,7 @@ namespace CPF
         sbTemp.Append(inSB);
         try
         {
-          delimIndex = Array.IndexOf(inBytes, 0x2C);
+          delimIndex = Array.IndexOf(inBytes, (byte)0x2C);
           sbTemp.Clear();
           sbTemp.Append(inSB);
           // The pressure is the text before the first comma. For " 12.34, 5.678, 34.5670" it gives
@@ -682,8 +682,8 @@ namespace CPF
           sbTemp.Remove(delimIndex, sbTemp.Length - delimIndex);
           pressure = double.Parse(sbTemp.ToString());
 
-          delimIndex = Array.IndexOf(inBytes, 0x2C); //find the first ","
-          deciIndex = Array.IndexOf(inBytes, 0x2C, delimIndex + 1); //find the second "," return the position of the second "," otherwise -1 
+          delimIndex = Array.IndexOf(inBytes, (byte)0x2C); //find the first ","
+          deciIndex = Array.IndexOf(inBytes, (byte)0x2C, delimIndex + 1); //find the second "," return the position of the second "," otherwise -1 
           sbTemp.Clear();
           sbTemp.Append(inSB);
           // The temperature is the text between the two commas. The end is cut first so that the
@@ -758,8 +758,8 @@ namespace CPF
       inSB.Append(Encoding.UTF8.GetChars(inBytes));
       try
       {
-        indexOfCR = Array.IndexOf(inBytes, 0x0d);
-        indexOfLF = Array.IndexOf(inBytes, 0x0a);
+        indexOfCR = Array.IndexOf(inBytes, (byte)0x0d);
+        indexOfLF = Array.IndexOf(inBytes, (byte)0x0a);
         if (indexOfCR >= 8 && indexOfLF >= 9)
         {
           inSB.Replace('\r', '\x0');
@@ -994,7 +994,7 @@ namespace CPF
 					sbTemp.Append("Looking for SBE 41: ");
 					sbTemp.Append(Encoding.UTF8.GetChars(expectedResponse));
 					sbTemp.Append(" got: ");
-					sbTemp.Append(Encoding.UTF8.GetChars(response,0,Array.IndexOf(response,0)));
+					sbTemp.Append(Encoding.UTF8.GetChars(response,0,Array.IndexOf(response,(byte)0)));
           EngrLogger.writeToColumns(sbTemp);
           for (int i = 0; i < (inBytesLength - sbe41CmdRespLength); i++)
           {

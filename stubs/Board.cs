@@ -48,8 +48,16 @@ namespace Host
     public static class Board
     {
         static readonly Dictionary<string, IFarEnd> farEnds = new Dictionary<string, IFarEnd>();
-        static readonly Dictionary<int, I2CSlave> i2cSlaves = new Dictionary<int, I2CSlave>();
-        static readonly Dictionary<int, SPISlave> spiSlaves = new Dictionary<int, SPISlave>();
+        static readonly Dictionary<int, I2CSlave> i2cSlaves = new Dictionary<int, I2CSlave>
+        {
+            { 66, new GPSReceiver() },
+            { 93, new LPS331Sensor() },
+            { 64, new SHT21Sensor() }
+        };
+        static readonly Dictionary<int, SPISlave> spiSlaves = new Dictionary<int, SPISlave>
+        {
+            { 93, new CN0254Adc() }
+        };
 
         public static void SetFarEnd(string portName, IFarEnd end)
         {
@@ -59,13 +67,30 @@ namespace Host
             }
         }
 
-        /// <summary>The far end of the port; null takes the bytes and answers nothing.</summary>
+        /// <summary>
+        /// The far end of the port, made at its first use: COM1 the operator's console, COM2 the
+        /// modem, COM3 the Elmo, COM4 the SBE41, COM5 the FLBB, COM6 the optode. Null (any other
+        /// port) takes the bytes and answers nothing.
+        /// </summary>
         public static IFarEnd FarEndOf(string portName)
         {
             lock (farEnds)
             {
                 IFarEnd end;
-                return farEnds.TryGetValue(portName, out end) ? end : null;
+                if (!farEnds.TryGetValue(portName, out end))
+                {
+                    switch (portName)
+                    {
+                        case "COM1": end = new OperatorConsole(); break;
+                        case "COM2": end = new IridiumModem(); break;
+                        case "COM3": end = new ElmoDrive(); break;
+                        case "COM4": end = new SBE41Ctd(); break;
+                        case "COM5": end = new FLBBSensor(); break;
+                        case "COM6": end = new OxygenOptode(); break;
+                    }
+                    farEnds[portName] = end;
+                }
+                return end;
             }
         }
 
@@ -77,28 +102,12 @@ namespace Host
                 port.Receive(data);
         }
 
-        public static void SetI2CSlave(int address, I2CSlave slave)
-        {
-            lock (i2cSlaves)
-            {
-                i2cSlaves[address] = slave;
-            }
-        }
-
         public static I2CSlave I2CSlaveAt(int address)
         {
             lock (i2cSlaves)
             {
                 I2CSlave slave;
                 return i2cSlaves.TryGetValue(address, out slave) ? slave : null;
-            }
-        }
-
-        public static void SetSPISlave(Cpu.Pin chipSelect, SPISlave slave)
-        {
-            lock (spiSlaves)
-            {
-                spiSlaves[(int)chipSelect] = slave;
             }
         }
 
