@@ -381,10 +381,9 @@ namespace CPF
                         consolePortInBytesIndex = 0;
                         messageNum++;
 
-                        // The read buffer is cleared here too, which only affects bytes already
-                        // consumed in this loop.
+                        // Only the frame is cleared: the read buffer still holds the bytes of this
+                        // read that follow the ETX.
                         Array.Clear(consolePortInBytes, 0, consolePortInBytes.Length);
-                        Array.Clear(consolePortReadBytes, 0, consolePortReadBytes.Length);
                     }
                     else
                     {

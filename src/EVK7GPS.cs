@@ -345,9 +345,8 @@ namespace CPF
                 }
             }
             returnSB.Clear();
-            // evk7Chars always holds 256 bytes, so this test never returns; a failed read appends
-            // 256 zero characters.
-            if (evk7Chars.Length == 0) return returnSB;
+            // evk7Chars is cleared above, so a first byte of zero means no reply was kept.
+            if (evk7Chars[0] == 0) return returnSB;
             returnSB.Append(Encoding.UTF8.GetChars(evk7Chars));
             sbTemp.Clear();
             sbTemp.Append("GPS I2C read = ");

@@ -339,7 +339,7 @@ namespace CPF
                 CPFState = CPFStates.NotRunning;
                 
                 // Initialize BT console
-                btConsole = new BTConsole();
+                btConsole = Environment.GetEnvironmentVariable("CPF_CONSOLE") == "debug" ? new BTConsoleDebug() : new BTConsole();
                 btConsole.OpenConsolePort();
                 
                 // Clear Life boat
@@ -1206,7 +1206,7 @@ namespace CPF
                                 {
                                     if (directoryValid)
                                     {
-                                        if (uploadEngrFileNum >= 0 && uploadEngrFileNum < EngrLogger.numFilesOnDisk-1)
+                                        if (uploadEngrFileNum >= 0 && uploadEngrFileNum < EngrLogger.numFilesOnDisk)
                                             btConsole.uploadDataFile(EngrLogger.sbFileNames[uploadEngrFileNum]);
                                         SV.uploadEngrFile = false;
                                     }
@@ -2386,6 +2386,7 @@ namespace CPF
                             Debug.Print(sbTemp.ToString());
                             break;
                         case "UPENGR":
+                        case "$UPENGR":
                             SV.uploadEngrFile = true;
                             uploadEngrFileNum = (int)commandValue;
                             break;

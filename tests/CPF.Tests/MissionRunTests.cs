@@ -67,6 +67,8 @@ namespace CPF.Tests
                 {
                     Assert.True(WaitForConsole(c => c.Contains("Engr Logger Initialized"), deadline), "no start-up");
                     program.StandardInput.Write("$T,0\n");
+                    program.StandardInput.Flush();
+                    Thread.Sleep(1000);
                     program.StandardInput.Write("$D,6\n");
                     program.StandardInput.Flush();
 
