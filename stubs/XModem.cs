@@ -124,26 +124,21 @@ public class XModem
     bool WaitForReceiver()
     {
         DateTime end = DateTime.UtcNow.AddMilliseconds(StartTimeoutMs);
-        byte[] one = new byte[1];
         while (DateTime.UtcNow < end)
         {
-            if (port.BytesToRead > 0 && port.Read(one, 0, 1) == 1)
+            int answer = WaitForAnswer((int)(end - DateTime.UtcNow).TotalMilliseconds);
+            if (answer == WantCRC || answer == NAK)
             {
-                if (one[0] == WantCRC || one[0] == NAK)
-                {
-                    useCRC = one[0] == WantCRC && variant != Variants.XModemChecksum;
-                    Thread.Sleep(100);
-                    port.DiscardInBuffer();
-                    return true;
-                }
-                if (one[0] == CAN)
-                {
-                    TerminationReason = TerminationReasonEnum.CancelledByReceiver;
-                    return false;
-                }
+                useCRC = answer == WantCRC && variant != Variants.XModemChecksum;
+                Thread.Sleep(100);
+                port.DiscardInBuffer();
+                return true;
             }
-            else
-                Thread.Sleep(10);
+            if (answer == CAN)
+            {
+                TerminationReason = TerminationReasonEnum.CancelledByReceiver;
+                return false;
+            }
         }
         TerminationReason = TerminationReasonEnum.NoResponseFromReceiver;
         return false;

@@ -78,20 +78,13 @@ namespace CPF.Tests
             IModem.waitingForResponse = false;
         }
 
-        static byte[] Line(string text)
-        {
-            byte[] bytes = new byte[512];
-            Encoding.ASCII.GetBytes(text).CopyTo(bytes, 0);
-            return bytes;
-        }
-
         [Fact]
         public void TheParsersReadSignalQualityAndTheSessionStatus()
         {
-            IModem.parseSQ(Line("+CSQ:4\r\n"));
+            IModem.parseSQ(TestHost.Line("+CSQ:4\r\n"));
             Assert.Equal(4, IModem.SignalQuality);
 
-            IModem.parseSBDI(Line("+SBDIX: 0, 12, 1, 7, 9, 2\r\n"));
+            IModem.parseSBDI(TestHost.Line("+SBDIX: 0, 12, 1, 7, 9, 2\r\n"));
             Assert.Equal(0, Program.SBDI.moStatus);
             Assert.Equal(12, Program.SBDI.momsn);
             Assert.Equal(1, Program.SBDI.mtStatus);
@@ -176,8 +169,7 @@ namespace CPF.Tests
         {
             string reply = EVK7GPS.sendI2CCmd("$PUBX,00*33\r\n").ToString().TrimEnd('\0');
             Assert.StartsWith("UBX,00,", reply);
-            byte[] bytes = new byte[512];
-            Encoding.ASCII.GetBytes(reply).CopyTo(bytes, 0);
+            byte[] bytes = TestHost.Line(reply);
 
             EVK7GPS.parsePUBX(bytes);
             Assert.Equal(0.92, Program.PUBX.HDOP, 6);

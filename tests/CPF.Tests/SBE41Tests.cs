@@ -15,26 +15,19 @@ namespace CPF.Tests
             Program.CPFState = Program.CPFStates.Descend;
         }
 
-        static byte[] Line(string text)
-        {
-            byte[] bytes = new byte[512];
-            Encoding.ASCII.GetBytes(text).CopyTo(bytes, 0);
-            return bytes;
-        }
-
         [Fact]
         public void FastPressureAndPTSLinesParseToPressureAndPTSIsBinned()
         {
             Mission.ClearMissionAscendSciTable();
 
-            Assert.Equal(12.34, SBE41.parse(Line("   12.34\r\n")), 6);
-            Assert.Equal(14.25, SBE41.parse(Line("  14.25,  18.5750,  33.2850\r\n")), 6);
+            Assert.Equal(12.34, SBE41.parse(TestHost.Line("   12.34\r\n")), 6);
+            Assert.Equal(14.25, SBE41.parse(TestHost.Line("  14.25,  18.5750,  33.2850\r\n")), 6);
             Assert.Equal(1, Mission.ascendTable[8].datnum);
             Assert.Equal(18.575, Mission.ascendTable[8].T, 6);
 
             // While the CP data is dumped the samples are binned but no pressure is returned.
             Program.CPFState = Program.CPFStates.DumpCPData;
-            Assert.True(double.IsNaN(SBE41.parse(Line("  24.25,  17.5750,  33.4850\r\n"))));
+            Assert.True(double.IsNaN(SBE41.parse(TestHost.Line("  24.25,  17.5750,  33.4850\r\n"))));
             Assert.Equal(1, Mission.ascendTable[7].datnum);
         }
 
@@ -43,7 +36,7 @@ namespace CPF.Tests
         {
             new StructQueue();
 
-            Assert.True(double.IsNaN(SBE41.parse(Line(" 12.3.45\r\n"))));
+            Assert.True(double.IsNaN(SBE41.parse(TestHost.Line(" 12.3.45\r\n"))));
 
             Assert.Equal(1, Program.sQueue.Count);
             StructQueue.qStruct record = Program.sQueue.Dequeue();

@@ -52,11 +52,17 @@ namespace CPF.Tests
             CallStatic(typeof(Program), "processStructQ");
         }
 
-        public static void Enqueue(StructQueue.QRecordType type, string text)
+        /// <summary>A line as the drivers queue it: in a 512-byte record, zeros after it.</summary>
+        public static byte[] Line(string text)
         {
             byte[] bytes = new byte[512];
             System.Text.Encoding.ASCII.GetBytes(text).CopyTo(bytes, 0);
-            Program.sQueue.Enqueue(new StructQueue.qStruct { qRecordType = type, timeStamp = DateTime.Now, state = Program.CPFState, byteArray = bytes });
+            return bytes;
+        }
+
+        public static void Enqueue(StructQueue.QRecordType type, string text)
+        {
+            Program.sQueue.Enqueue(new StructQueue.qStruct { qRecordType = type, timeStamp = DateTime.Now, state = Program.CPFState, byteArray = Line(text) });
         }
 
         /// <summary>Waits until the condition holds, up to the time given.</summary>
