@@ -2371,7 +2371,7 @@ namespace CPF
                     {
                         sbTemp.Clear();
                         sbTemp.Append("Error parsing console command argument: ");
-                        sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (byte)0x0d) - 1));
+                        sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (byte)0x0d)));
                         EngrLogger.writeToColumns(sbTemp);
                     }
                     sbTemp.Clear();
@@ -2468,7 +2468,7 @@ namespace CPF
                             EngrLogger.writeToColumns(sbTemp);
                             break;
                         case "%RECOVERYFALSE":
-                            SV.recoveryMode = true;
+                            SV.recoveryMode = false;
                             sbTemp.Clear();
                             sbTemp.Append("Recovery mode set to false (command via iridium)");
                             EngrLogger.writeToColumns(sbTemp);

@@ -71,7 +71,7 @@ namespace CPF.Tests
                 Typed("$MAXP,3");
                 Typed("$MAXP,99999");
                 Typed("$MAXP,abc");
-                Assert.Contains("Error parsing console command argument", debug.Text);
+                Assert.Contains("Error parsing console command argument: $MAXP,abc", debug.Text);
             }
             Assert.Equal(3, Program.MaxProfiles);
 
@@ -92,6 +92,10 @@ namespace CPF.Tests
             Typed("$RECOVERYTRUE");
             Assert.True(Program.SV.recoveryMode);
             Typed("$RECOVERYFALSE");
+            Assert.False(Program.SV.recoveryMode);
+            Typed("$%RECOVERYTRUE");
+            Assert.True(Program.SV.recoveryMode);
+            Typed("$%RECOVERYFALSE");
             Assert.False(Program.SV.recoveryMode);
             Typed("$GO");
             Assert.True(Program.SV.surfaceOpsGo);
