@@ -84,38 +84,41 @@ namespace CPF
 		//
 		public void Enqueue(qStruct inStruct)  
 		{
-			// A full queue drops the incoming record, counts the error and queues a StructQueue
-			// record describing it instead.
-			if(count >= qDepth) 
+			lock(StructQueueLock)
 			{
-				ErrorHandler.incrEnqueueErrors();
-				qS.timeStamp = DateTime.Now;
-				qS.state = Program.CPFState;
-				if(qS.byteArray == null)
-					qS.byteArray = new byte[byteArrayWidth];
-				Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
-				// The copy length is the message's character count, which matches its UTF-8 byte
-				// count only while the text is ASCII.
-				Array.Copy(Encoding.UTF8.GetBytes(sbEnqueueErrorMsg.ToString()), 0, qS.byteArray, 0, sbEnqueueErrorMsg.Length);
-				qS.qRecordType = QRecordType.StructQueue;
-				lock(StructQueueLock)
+				// A full queue drops the incoming record, counts the error and queues a StructQueue
+				// record describing it instead.
+				if(count >= qDepth) 
 				{
-					Program.sQueue.Enqueue(qS);
+					ErrorHandler.incrEnqueueErrors();
+					qS.timeStamp = DateTime.Now;
+					qS.state = Program.CPFState;
+					if(qS.byteArray == null)
+						qS.byteArray = new byte[byteArrayWidth];
+					Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
+					// The copy length is the message's character count, which matches its UTF-8 byte
+					// count only while the text is ASCII.
+					Array.Copy(Encoding.UTF8.GetBytes(sbEnqueueErrorMsg.ToString()), 0, qS.byteArray, 0, sbEnqueueErrorMsg.Length);
+					qS.qRecordType = QRecordType.StructQueue;
+					lock(StructQueueLock)
+					{
+						Program.sQueue.Enqueue(qS);
+					}
+				} 
+				else 
+				{
+					queue[head].qRecordType = inStruct.qRecordType;
+					queue[head].timeStamp = inStruct.timeStamp;
+					queue[head].state = inStruct.state;
+					queue[head].errorCode = inStruct.errorCode;
+					queue[head].returnCode = inStruct.returnCode;
+					// The source array must be no longer than byteArrayWidth (512) or the copy throws;
+					// shorter input leaves the slot's old trailing bytes.
+					Array.Copy(inStruct.byteArray, 0, queue[head].byteArray, 0, inStruct.byteArray.Length);
+					// Head wraps to zero after slot 8191.
+					head = (head + 1) % qDepth;
+					count++;
 				}
-			} 
-			else 
-			{
-				queue[head].qRecordType = inStruct.qRecordType;
-				queue[head].timeStamp = inStruct.timeStamp;
-				queue[head].state = inStruct.state;
-				queue[head].errorCode = inStruct.errorCode;
-				queue[head].returnCode = inStruct.returnCode;
-				// The source array must be no longer than byteArrayWidth (512) or the copy throws;
-				// shorter input leaves the slot's old trailing bytes.
-				Array.Copy(inStruct.byteArray, 0, queue[head].byteArray, 0, inStruct.byteArray.Length);
-				// Head wraps to zero after slot 8191.
-				head = (head + 1) % qDepth;
-				count++;
 			}
 		}
 
@@ -124,18 +127,21 @@ namespace CPF
 		//
 		public qStruct Dequeue()  
 		{
-			if(count == 0)
+			lock(StructQueueLock)
 			{
-				throw new InvalidOperationException("Queue is empty"); 
+				if(count == 0)
+				{
+					throw new InvalidOperationException("Queue is empty"); 
+				}
+
+				// The returned struct shares the slot's byte array, so its contents change once that
+				// slot is written again.
+				returnStruct = queue[tail];
+
+				tail = (tail + 1) % qDepth;
+				count--;
+				return returnStruct;
 			}
-
-			// The returned struct shares the slot's byte array, so its contents change once that
-			// slot is written again.
-			returnStruct = queue[tail];
-
-			tail = (tail + 1) % qDepth;
-			count--;
-			return returnStruct;
 		}
   	}  
 }

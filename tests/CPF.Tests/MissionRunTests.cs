@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -73,7 +74,9 @@ namespace CPF.Tests
                     program.StandardInput.Flush();
 
                     Assert.True(WaitForConsole(c => Regex.IsMatch(c, @"binavg: (\d+,\d+\.\d\d,\d+\.\d\d,)+") &&
-                        c.LastIndexOf("SurfaceOps      \tState Entry") > c.IndexOf("binavg: "), deadline), "no dive back to SurfaceOps");
+                        c.LastIndexOf("SurfaceOps      \tState Entry") > c.IndexOf("binavg: "), deadline),
+                        "no dive back to SurfaceOps; states: " + string.Join(", ",
+                        Regex.Matches(Console, @"([^\t\n]+?)\s*\tState Entry").Select(m => m.Groups[1].Value)));
                     program.StandardInput.Write("$EXIT\n");
                     program.StandardInput.Flush();
                     Assert.True(program.WaitForExit(60000), "$EXIT did not end the program");

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Threading;
 using CPF;
 using Xunit;
 
@@ -54,6 +55,50 @@ namespace CPF.Tests
         {
             StructQueue queue = new StructQueue();
             Assert.Throws<InvalidOperationException>(() => queue.Dequeue());
+        }
+        [Fact]
+        public void DriversEnqueuingTogetherWhileTheMainLoopDequeuesLoseNoRecord()
+        {
+            StructQueue queue = new StructQueue();
+            const int perDriver = 50000;
+            Thread[] drivers = new Thread[4];
+            Barrier start = new Barrier(drivers.Length + 1);
+            for (int d = 0; d < drivers.Length; d++)
+            {
+                int first = d * perDriver + 1;
+                drivers[d] = new Thread(() =>
+                {
+                    StructQueue.qStruct record = Record(0, "line");
+                    record.qRecordType = StructQueue.QRecordType.FileSent;
+                    start.SignalAndWait();
+                    for (int i = 0; i < perDriver; i++)
+                    {
+                        while (queue.Count > 4000)
+                            Thread.Yield();
+                        record.returnCode = first + i;
+                        queue.Enqueue(record);
+                    }
+                });
+            }
+            int[] seen = new int[drivers.Length * perDriver + 1];
+            foreach (Thread driver in drivers)
+                driver.Start();
+            start.SignalAndWait();
+            bool running = true;
+            while (running || queue.Count > 0)
+            {
+                running = Array.Exists(drivers, driver => driver.IsAlive);
+                while (queue.Count > 0)
+                {
+                    StructQueue.qStruct record = queue.Dequeue();
+                    if (record.qRecordType == StructQueue.QRecordType.FileSent)
+                        seen[record.returnCode]++;
+                }
+            }
+
+            Assert.Equal(0, queue.Count);
+            for (int id = 1; id < seen.Length; id++)
+                Assert.True(seen[id] == 1, "record " + id + " came out " + seen[id] + " times");
         }
     }
 }
