@@ -176,6 +176,7 @@ namespace CPF
             uploadFileLength = (int)uploadFile.Length;
             DataArray = new byte[uploadFileLength];
             uploadFile.Read(DataArray, 0, uploadFileLength);
+            uploadFile.Close();
 
             consolePort.DataReceived -= new SerialDataReceivedEventHandler(consolePortDataReceived);
 
@@ -315,9 +316,11 @@ namespace CPF
                 sbTemp.Append(sbLineToSend);
                 sbTemp.AppendLine();
                 // The whole 1024-byte buffer is always written, so each line is followed by zero
-                // padding. Lines longer than 1024 bytes make Array.Copy throw.
+                // padding. Lines longer than 1024 bytes make Array.Copy throw. The copy takes every
+                // UTF-8 byte of the line, which is more than its character count when it is not ASCII.
                 Array.Clear(byteTemp, 0, byteTemp.Length);
-                Array.Copy(Encoding.UTF8.GetBytes(sbTemp.ToString()), byteTemp, sbTemp.Length);
+                byte[] lineBytes = Encoding.UTF8.GetBytes(sbTemp.ToString());
+                Array.Copy(lineBytes, byteTemp, lineBytes.Length);
                 consolePort.Write(byteTemp, 0, byteTemp.Length);
             }
         }

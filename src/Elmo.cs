@@ -209,11 +209,12 @@ namespace CPF
         private static void portDataReceivedHandler(object sender, SerialDataReceivedEventArgs e)
         {
             portBytesToRead = ElmoPort.BytesToRead;
+            // Reads are capped at the 128-byte buffer; the rest wait for the next event.
+            if (portBytesToRead > portReadBytes.Length)
+                portBytesToRead = portReadBytes.Length;
 
             try
             {
-                // If more than 128 bytes are waiting, the read throws. The catch here only prints,
-                // so those bytes stay in the input buffer.
                 ElmoPort.Read(portReadBytes, 0, portBytesToRead);
             }
             catch

@@ -452,6 +452,9 @@ namespace CPF
                             }
 
                         }
+                        // A row without a dateTime pair leaves both the date and the time empty.
+                        if (columnNum == (int)ColumnNums.dateTime && valueNum >= lastValueIndex)
+                            sbWrite.Append(token);
                         sbWrite.Append(token);
                     }
 
@@ -469,11 +472,12 @@ namespace CPF
                     sbWrite.Append("\r\n");
 
                     Array.Clear(writeArray, 0, writeArray.Length);
-                    // The copy length is the character count, which matches the byte count only
-                    // for ASCII text. Rows must also fit the 4096-byte buffer.
-                    Array.Copy(Encoding.UTF8.GetBytes(sbWrite.ToString()), writeArray, sbWrite.Length);
+                    // The row is written by its UTF-8 byte count, which passes the character
+                    // count when the text is not ASCII. Rows must also fit the 4096-byte buffer.
+                    byte[] rowBytes = Encoding.UTF8.GetBytes(sbWrite.ToString());
+                    Array.Copy(rowBytes, writeArray, rowBytes.Length);
 
-                    logFile.Write(writeArray, 0, sbWrite.Length);
+                    logFile.Write(writeArray, 0, rowBytes.Length);
                 }
                 else
                 {
@@ -487,10 +491,10 @@ namespace CPF
                 // The console gets the same row, including the CRLF or the "No SD: " prefix.
                 Program.btConsole.SendLine(sbWrite);
 
+                sbWrite.Replace('\r', ' ');
+                sbWrite.Replace('\n', ' ');
+                Debug.Print(sbWrite.ToString());
             }
-            sbWrite.Replace('\r', ' ');
-            sbWrite.Replace('\n', ' ');
-            Debug.Print(sbWrite.ToString());
         }
 
         private static void printVolInfo()

@@ -16,6 +16,8 @@ namespace CPF
         static Object FLBBLock = new Object();
         static StringBuilder sbTemp = new StringBuilder(256);
         static StructQueue.qStruct qS = new StructQueue.qStruct();
+        // The receive handler's own record, apart from the one the commands fill on the main thread.
+        static StructQueue.qStruct qSRx = new StructQueue.qStruct();
         static byte[] txBytes = new byte[64];
         static StringBuilder pktCmd = new StringBuilder("$pkt ");
         static StringBuilder aveCmd = new StringBuilder("$ave ");
@@ -38,6 +40,7 @@ namespace CPF
         public static void init()
         {
             qS.byteArray = new byte[512];
+            qSRx.byteArray = new byte[512];
             FLBBPort.ReadTimeout = 5000;
             FLBBPort.Open();
             FLBBPort.DiscardInBuffer();
@@ -136,7 +139,7 @@ namespace CPF
         {
             bytesToRead = FLBBPort.BytesToRead;
             // A margin of 50 bytes is kept under 2048; if the incoming bytes would pass it,
-            // nothing is read and an overrun record is queued instead.
+            // nothing is read, an overrun record is queued instead and the input is discarded.
             if (bytesToRead + messageIndex + 50 < ehBufferSize)
             {
                 try
@@ -156,16 +159,16 @@ namespace CPF
                     }
                     if (messageBytes[messageIndex] == ETX)
                     {
-                        qS.timeStamp = DateTime.Now;
-                        qS.state = Program.CPFState;
-                        Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
+                        qSRx.timeStamp = DateTime.Now;
+                        qSRx.state = Program.CPFState;
+                        Array.Clear(qSRx.byteArray, 0, qSRx.byteArray.Length);
                         // messageIndex - 1 leaves out the ETX and the byte before it, and the
-                        // leading '/' is kept.
-                        Array.Copy(messageBytes, qS.byteArray, messageIndex - 1);
-                        qS.qRecordType = StructQueue.QRecordType.FLBB;
+                        // leading '/' is kept; a frame longer than the record is cut to its 512 bytes.
+                        Array.Copy(messageBytes, qSRx.byteArray, Math.Max(0, Math.Min(messageIndex - 1, qSRx.byteArray.Length)));
+                        qSRx.qRecordType = StructQueue.QRecordType.FLBB;
                         lock (FLBBLock)
                         {
-                            Program.sQueue.Enqueue(qS);
+                            Program.sQueue.Enqueue(qSRx);
                         }
                         messageNum++;
                         messageIndex = 0;
@@ -179,18 +182,22 @@ namespace CPF
             }
             else
             {
-                Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
-                Array.Copy(errorHeader, qS.byteArray, errorHeader.Length);
-                // This copy starts at index 0, so the partial message overwrites the front of the
-                // error header.
-                Array.Copy(messageBytes, qS.byteArray, messageIndex-1);
-                qS.timeStamp = DateTime.Now;
-                qS.state = Program.CPFState;
-                qS.qRecordType = StructQueue.QRecordType.FLBB;
+                Array.Clear(qSRx.byteArray, 0, qSRx.byteArray.Length);
+                Array.Copy(errorHeader, qSRx.byteArray, errorHeader.Length);
+                // The partial message follows the error header, as much of it as the record holds.
+                Array.Copy(messageBytes, 0, qSRx.byteArray, errorHeader.Length, Math.Min(messageIndex, qSRx.byteArray.Length - errorHeader.Length));
+                qSRx.timeStamp = DateTime.Now;
+                qSRx.state = Program.CPFState;
+                qSRx.qRecordType = StructQueue.QRecordType.FLBB;
                 lock (FLBBLock)
                 {
-                    Program.sQueue.Enqueue(qS);
+                    Program.sQueue.Enqueue(qSRx);
                 }
+                // The partial message and the waiting bytes are dropped, so the next frame starts
+                // clean.
+                FLBBPort.DiscardInBuffer();
+                messageIndex = 0;
+                Array.Clear(messageBytes, 0, messageBytes.Length);
             }
         }
     }

@@ -190,8 +190,7 @@ namespace CPF
             iModemPort.Write(UTF8Encoding.UTF8.GetBytes(sbTemp.ToString()), 0, sbTemp.Length);
             sbTemp.Clear();
             sbTemp.Append("Loaded SBDWT Buffer");
-            // sbTemp is shared with the receive handler and the parsers; reusing it here assumes
-            // they never run at the same time.
+            // sbTemp is shared with the parsers, which run on the main thread as this does.
             EngrLogger.writeToColumns(sbTemp);
             return 1;
         }
@@ -254,6 +253,7 @@ namespace CPF
         private static byte[] bytesRead = new byte[2048];
         public static byte[] messageBytes = new byte[2048];
         private static int messageIndex = 0;
+        private static readonly StringBuilder sbRxMessage = new StringBuilder(2048);
         private static qStruct qS = new qStruct();
         private static object IModemLock = new object();
         private static int signalQuality = -1;
@@ -288,11 +288,12 @@ namespace CPF
                 {
                     qS.timeStamp = DateTime.Now;
                     qS.state = Program.CPFState;
-                    sbTemp.Clear();
+                    // The handler's own builder: sbTemp belongs to the main thread.
+                    sbRxMessage.Clear();
                     // Leaves out the CR and LF. On a bare LF with messageIndex 0 the count becomes
                     // -1.
-                    sbTemp.Append(UTF8Encoding.UTF8.GetChars(messageBytes, 0, (messageIndex - 1)));  // don't print the terminal characters
-                    Debug.Print(DateTime.Now + " iModem Message = " + sbTemp.ToString());
+                    sbRxMessage.Append(UTF8Encoding.UTF8.GetChars(messageBytes, 0, (messageIndex - 1)));  // don't print the terminal characters
+                    Debug.Print(DateTime.Now + " iModem Message = " + sbRxMessage.ToString());
                     // qS is a single reused struct; the Enqueue lock and the shared byte array
                     // mean the queue holds whatever the struct copy semantics give.
                     Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
@@ -387,7 +388,8 @@ namespace CPF
                         {
                             Program.sbdiTryNum = numRetries;
                             // Rebuilds and writes a fresh report before a session retry so the try
-                            // number goes out with it.
+                            // number goes out with it, behind the command that loads the buffer.
+                            sendSBDWT();
                             loadSBDWT();
                         }
 
@@ -580,8 +582,9 @@ namespace CPF
             sbTemp.Append(UTF8Encoding.UTF8.GetChars(inBytes));
             EngrLogger.writeToColumns(sbTemp);
             sbdixLocation = Array.IndexOf(inBytes, (byte)':');
+            // The MO status follows the colon and its space.
             if (sbdixLocation >= 0)
-                return inBytes[sbdixLocation + 1] - 48;
+                return inBytes[sbdixLocation + 2] - 48;
             else return -1;
         }
         public static void parseSBDI(byte[] inBytes)

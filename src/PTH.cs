@@ -136,6 +136,9 @@ public class PTH
         // static class scratch pad variables
         Int32 buffer = 0;
         Int16 base2 = 0;
+        // A failed byte leaves the value it belongs to NaN.
+        bool pressureBytesRead = true;
+        bool tempLRead = true;
         // i2c and state variables
         Program.g400I2C.Config = configP;
         // set result
@@ -167,13 +170,13 @@ public class PTH
         Int32 i = 0;
         // One poll is executed and discarded before the counted loop starts.
         Program.g400I2C.Execute(xActions2Bytes, 1000);
-        // Polls up to 1000 times with a 1 ms sleep after each failed read, so the wait is about
-        // one second plus the time spent inside Execute. The read result itself is not examined;
-        // any non-zero Execute return ends the wait.
+        // Polls up to 1000 times with a 1 ms sleep after each poll that fails or still finds the
+        // one-shot bit set, so the wait is about one second plus the time spent inside Execute.
+        // The sensor clears the bit when the conversion is done.
         for (i = 0; i < 1000; i++)
         {
             // return with index i at number of read loops
-            if ((Program.g400I2C.Execute(xActions2Bytes, 1000)) != 0)
+            if ((Program.g400I2C.Execute(xActions2Bytes, 1000)) != 0 && (I2CReturnByte1[0] & 0x01) == 0)
             {
                 // break - have our value
                 break;
@@ -216,9 +219,8 @@ public class PTH
             {
                 Program.sQueue.Enqueue(qS);
             }
-            // Any byte failure resets buffer to 0, but later bytes are still added. Pressure stays
-            // NaN only when the last byte fails.
             buffer = 0;
+            pressureBytesRead = false;
         }
         else
             // read the IPXL byte into the output
@@ -243,6 +245,7 @@ public class PTH
                 Program.sQueue.Enqueue(qS);
             }
             buffer = 0;
+            pressureBytesRead = false;
         }
         else
             // read the IPL byte into the output
@@ -274,7 +277,8 @@ public class PTH
             buffer += (Int32)I2CReturnByte1[0] << 16;
             // The three bytes form a 24-bit unsigned value of at most 16777215, which fits in
             // Int32. Dividing by 4096 scales it, so a raw value of 4096000 gives 1000.0.
-            lps331DataV.pressure = ((double)buffer / 4096.0);
+            if (pressureBytesRead)
+                lps331DataV.pressure = ((double)buffer / 4096.0);
         }
         // read the temperature bytes
         // first the least significaant byte
@@ -295,9 +299,8 @@ public class PTH
             {
                 Program.sQueue.Enqueue(qS);
             }
-            // If the low byte fails, base2 is 0 and a successful high byte alone still produces a
-            // temperature.
             base2 = 0;
+            tempLRead = false;
         }
         else
             // read the tempL byte into the temp scratch
@@ -327,7 +330,8 @@ public class PTH
             // read the tempH byte into the output
             base2 = (Int16)(base2 + ((Int16)I2CReturnByte1[0] * 256));
             // calculate temp using temp = 42.5 + (rawTemperature/480.0)
-            lps331DataV.temperature = (double)42.5 + ((double)base2 / 480.0);
+            if (tempLRead)
+                lps331DataV.temperature = (double)42.5 + ((double)base2 / 480.0);
         }
         // This counts attempts, incremented even when transactions failed, unlike the SHT21
         // counters, which count only successes.

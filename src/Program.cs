@@ -1484,25 +1484,29 @@ namespace CPF
                                 SV.runPVPID = false;
                             }
 
-                            depthSetPoint = Mission.ascendTable[pressureTableNum].depth;
-                            parkTime = Mission.ascendTable[pressureTableNum].parkTime;
-                            if (parkTime == TimeSpan.Zero)
+                            // Past the table's last depth the float keeps its last set point up to the surface.
+                            if (pressureTableNum < Mission.ascendTable.Length)
                             {
-                                if (pressure > depthSetPoint)
+                                depthSetPoint = Mission.ascendTable[pressureTableNum].depth;
+                                parkTime = Mission.ascendTable[pressureTableNum].parkTime;
+                                if (parkTime == TimeSpan.Zero)
                                 {
-                                    PVSetPoint = Math.Abs(Mission.ascendTable[pressureTableNum].PV);
-                                    SV.runPVPID = true;
+                                    if (pressure > depthSetPoint)
+                                    {
+                                        PVSetPoint = Math.Abs(Mission.ascendTable[pressureTableNum].PV);
+                                        SV.runPVPID = true;
+                                    }
+                                    if (pressure <= depthSetPoint)
+                                    {
+                                        InstrumentHandler.sampleInstruments(pressureTableNum);
+                                        pressureTableNum++;
+                                    }
                                 }
-                                if (pressure <= depthSetPoint)
+                                else if (parkTime > TimeSpan.Zero)
                                 {
-                                    InstrumentHandler.sampleInstruments(pressureTableNum);
-                                    pressureTableNum++;
+                                    absPVSetPoint = Math.Abs(Mission.ascendTable[pressureTableNum].PV);
+                                    PVSetPoint = checkDepthBand(pressure, depthSetPoint, absPVSetPoint);
                                 }
-                            }
-                            else if (parkTime > TimeSpan.Zero)
-                            {
-                                absPVSetPoint = Math.Abs(Mission.ascendTable[pressureTableNum].PV);
-                                PVSetPoint = checkDepthBand(pressure, depthSetPoint, absPVSetPoint);
                             }
 
                             // While parked, sample instruments periodically and check for end of park period
@@ -1984,12 +1988,15 @@ namespace CPF
                         EngrLogger.writeToColumns(EngrLogger.ColumnNums.dateTime, qStructure.timeStamp, EngrLogger.ColumnNums.state, qStructure.state,
                             EngrLogger.ColumnNums.comment, OptodeHeader, EngrLogger.ColumnNums.pressure, pressure, EngrLogger.ColumnNums.TOpt, qStructure.byteArray);
                         msgLength = qStructure.byteArray.Length;
-                        if (Optode.waitingForResponse)
+                        // Once the reply is seen, the lines after it leave it seen.
+                        if (Optode.waitingForResponse && !Optode.gotResponse)
                         {
                             if (msgLength > Optode.expectedResponseLength)
                             {
+                                // The reply is seen once the expected text stands at some place in the line.
                                 for (int i = 0; i < msgLength - Optode.expectedResponseLength; i++)
                                 {
+                                    Optode.gotResponse = true;
                                     for (int j = 0; j < Optode.expectedResponseLength; j++)
                                     {
                                         if (qStructure.byteArray[i + j] != Optode.expectedResponse[j])
@@ -1998,8 +2005,9 @@ namespace CPF
                                             break;
                                         }
                                     }
+                                    if (Optode.gotResponse)
+                                        break;
                                 }
-                                Optode.gotResponse = true;
                             }
                         }
                         break;
@@ -2375,7 +2383,8 @@ namespace CPF
                         EngrLogger.writeToColumns(sbTemp);
                     }
                     sbTemp.Clear();
-                    sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage, 0, commaIndex));
+                    // The keyword goes without its '$', as in the commands without an argument.
+                    sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage, 1, commaIndex - 1));
                     switch (sbTemp.ToString().ToUpper())
                     {
                         case "SIMP":
@@ -2386,12 +2395,11 @@ namespace CPF
                             Debug.Print(sbTemp.ToString());
                             break;
                         case "UPENGR":
-                        case "$UPENGR":
                             SV.uploadEngrFile = true;
                             uploadEngrFileNum = (int)commandValue;
                             break;
                         case "%MAXP":
-                        case "$MAXP":
+                        case "MAXP":
                             if ((int)commandValue >= 0 && (int)commandValue < 9999)
                             {
                                 MaxProfiles = (int)commandValue;
@@ -2402,7 +2410,7 @@ namespace CPF
                             }
                             break;
                         case "%T":
-                        case "$T":
+                        case "T":
                             if ((int)commandValue >= 0 && (int)commandValue < 1441)
                             {
                                 configFile.descendTimeout = new TimeSpan(0, (int)(commandValue) + 90, 0);   // Give us enough time to get to the desired bin and park
@@ -2416,7 +2424,7 @@ namespace CPF
                             }
                             break;
                         case "%D":
-                        case "$D":
+                        case "D":
                             if ((int)commandValue >= 0 && (int)commandValue < 501)
                             {
                                 Mission.descendTable[0].depth = (int)commandValue;

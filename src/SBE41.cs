@@ -49,6 +49,8 @@ namespace CPF
 
     private static StringBuilder sbTemp = new StringBuilder(256);
     private static StructQueue.qStruct qS = new StructQueue.qStruct();
+    // The serial handler's own record; qS is filled by the parsers on the main thread.
+    private static StructQueue.qStruct qSRx = new StructQueue.qStruct();
 
     /***
     Don't want the ASCII representation of '\r' left on the end.  Want the real 0x0D at the end 
@@ -205,6 +207,7 @@ namespace CPF
       Array.Copy(Encoding.UTF8.GetBytes(startProfileCommand.ToString()),
         startProfileCommandBytes, startProfileCommand.Length);
       qS.byteArray = new byte[512];
+      qSRx.byteArray = new byte[512];
 
       // The Mode and DR lines are set for command mode before the port opens, so the commands that
       // follow are sent to an awake sensor.
@@ -546,7 +549,7 @@ namespace CPF
 
 		/// <summary>
 		/// Runs on the serial event thread. Bytes are gathered into messageBytes until LF, then
-		/// each whole line is copied into qS and queued under SBE41Lock for the main loop to parse.
+		/// each whole line is copied into qSRx and queued under SBE41Lock for the main loop to parse.
 		/// </summary>
 		private static void portDataReceivedHandler(object sender, SerialDataReceivedEventArgs e)
 		{
@@ -578,24 +581,24 @@ namespace CPF
 				//LF ends a message from the SBE41
 				if (messageBytes[messageIndex] == LF)
 				{
-					qS.timeStamp = DateTime.Now;
-          qS.state = Program.CPFState;
-					Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
+					qSRx.timeStamp = DateTime.Now;
+          qSRx.state = Program.CPFState;
+					Array.Clear(qSRx.byteArray, 0, qSRx.byteArray.Length);
 					// The copy holds the LF as well. It is capped at byteArray.Length - 1 (511 of
 					// 512) so at least one trailing zero always remains, and parse() uses the
 					// first zero as the message length.
 					int copyLength = messageIndex + 1;
-					if (copyLength > qS.byteArray.Length - 1)
+					if (copyLength > qSRx.byteArray.Length - 1)
 					{
-						copyLength = qS.byteArray.Length - 1;
+						copyLength = qSRx.byteArray.Length - 1;
 					}
-					Array.Copy(messageBytes, qS.byteArray, copyLength);
-					qS.qRecordType = StructQueue.QRecordType.SBE41;
+					Array.Copy(messageBytes, qSRx.byteArray, copyLength);
+					qSRx.qRecordType = StructQueue.QRecordType.SBE41;
 					lock (SBE41Lock)
 					{
-						// The same qS instance is filled and enqueued each time. Whether the queue
+						// The same qSRx instance is filled and enqueued each time. Whether the queue
 						// holds a copy depends on StructQueue, which this class does not control.
-						Program.sQueue.Enqueue(qS);
+						Program.sQueue.Enqueue(qSRx);
 					}
 					messageNum++;
 					messageIndex = 0;

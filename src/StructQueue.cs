@@ -87,7 +87,7 @@ namespace CPF
 			lock(StructQueueLock)
 			{
 				// A full queue drops the incoming record, counts the error and queues a StructQueue
-				// record describing it instead.
+				// record describing it instead, in the place of the oldest record.
 				if(count >= qDepth) 
 				{
 					ErrorHandler.incrEnqueueErrors();
@@ -102,6 +102,7 @@ namespace CPF
 					qS.qRecordType = QRecordType.StructQueue;
 					lock(StructQueueLock)
 					{
+						Dequeue();
 						Program.sQueue.Enqueue(qS);
 					}
 				} 

@@ -36,7 +36,7 @@ namespace CPF
 
 			token = inToken;
 
-			Array.Clear(returnBytes, 0, returnBytes.Length);
+			Array.Clear(returnField, 0, returnField.Length);
 
 			for(int j = 0; j < inBytes.Length; j++)
 			{

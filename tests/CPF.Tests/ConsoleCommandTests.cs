@@ -131,6 +131,29 @@ namespace CPF.Tests
             TestHost.ProcessQueue();
             Assert.Equal(4, Program.MaxProfiles);
             Assert.Equal(30.0, Mission.descendTable[0].depth);
+
+            TestHost.Enqueue(StructQueue.QRecordType.IModem, "$%MAXP,6\r\n");
+            TestHost.ProcessQueue();
+            Assert.Equal(6, Program.MaxProfiles);
+
+            byte[] field = new byte[16];
+            byte[] message = Encoding.ASCII.GetBytes("$LONGFIELD$AB\r");
+            Utils.getField(message, (byte)'$', 1, ref field);
+            Utils.getField(message, (byte)'$', 2, ref field);
+            Assert.Equal("AB", Encoding.ASCII.GetString(field).TrimEnd('\0'));
+        }
+
+        [Fact]
+        public void TwoCommandsInOneReadOfTheConsoleAreBothCarriedOut()
+        {
+            Program.MaxProfiles = 2;
+            ConsoleTo(new MenuOperator(""));
+            Board.ToProgram("COM1", Encoding.ASCII.GetBytes("$MAXP,5\r\n$D,35\r\n"));
+            Assert.True(TestHost.WaitFor(() =>
+            {
+                TestHost.ProcessQueue();
+                return Program.MaxProfiles == 5 && Mission.descendTable[0].depth == 35.0;
+            }, 3000));
         }
 
         [Fact]
@@ -154,6 +177,25 @@ namespace CPF.Tests
                 byte[] received = receiver.Received.ToArray();
                 Assert.Equal(File.ReadAllBytes(path), received[0..5000]);
                 Assert.All(received[5000..], b => Assert.Equal(26, b));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void AWholeFileUploadLeavesTheFileClosed()
+        {
+            string path = SDFile("closed.bin", 3000);
+            try
+            {
+                XModemReceiver receiver = new XModemReceiver();
+                ConsoleTo(receiver).uploadDataFileWhole(new StringBuilder(path));
+                Assert.True(receiver.Done.Wait(5000));
+                using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                {
+                }
             }
             finally
             {

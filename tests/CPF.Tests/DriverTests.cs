@@ -63,19 +63,25 @@ namespace CPF.Tests
         }
     }
 
+    /// <summary>An instrument that takes what the program writes and never answers.</summary>
+    class Silent : IFarEnd
+    {
+        public readonly StringBuilder Written = new StringBuilder();
+
+        public void FromProgram(byte[] data)
+        {
+            lock (Written)
+                Written.Append(Encoding.ASCII.GetString(data));
+        }
+    }
+
     public class IModemTests
     {
-        class Silent : IFarEnd
-        {
-            public void FromProgram(byte[] data)
-            {
-            }
-        }
-
         public IModemTests()
         {
             Instruments.ModemReady();
             IModem.waitingForResponse = false;
+            TestHost.SetStatic(typeof(IModem), "numRetries", 0);
         }
 
         [Fact]
@@ -83,6 +89,7 @@ namespace CPF.Tests
         {
             IModem.parseSQ(TestHost.Line("+CSQ:4\r\n"));
             Assert.Equal(4, IModem.SignalQuality);
+            Assert.Equal(1, IModem.parseSBDIX(TestHost.Line("+SBDIX: 1, 12, 1, 7, 9, 2\r\n")));
 
             IModem.parseSBDI(TestHost.Line("+SBDIX: 0, 12, 1, 7, 9, 2\r\n"));
             Assert.Equal(0, Program.SBDI.moStatus);
@@ -126,6 +133,62 @@ namespace CPF.Tests
             {
                 Board.SetFarEnd("COM2", new IridiumModem());
             }
+        }
+
+        [Fact]
+        public void ASessionRetryLoadsTheReportBehindTheWriteCommand()
+        {
+            Silent modem = new Silent();
+            Board.SetFarEnd("COM2", modem);
+            try
+            {
+                Assert.Equal(0, IModem.waitForResponse(IModem.commands.sbdix, 1));
+                Thread.Sleep(1100);
+                Assert.Equal(-2, IModem.waitForResponse(IModem.commands.sbdix, 1));
+            }
+            finally
+            {
+                Board.SetFarEnd("COM2", new IridiumModem());
+            }
+            string written = modem.Written.ToString();
+            Assert.StartsWith("AT+SBDIX\rAT+SBDWT\r", written);
+            Assert.Contains("SBDI Msg Num:", written);
+        }
+    }
+
+    public class FLBBTests
+    {
+        static string NextFLBBRecord()
+        {
+            string text = null;
+            Assert.True(TestHost.WaitFor(() =>
+            {
+                while (text == null && Program.sQueue.Count > 0)
+                {
+                    StructQueue.qStruct record = Program.sQueue.Dequeue();
+                    if (record.qRecordType == StructQueue.QRecordType.FLBB)
+                        text = Encoding.ASCII.GetString(record.byteArray).TrimEnd('\0');
+                }
+                return text != null;
+            }, 3000));
+            return text;
+        }
+
+        [Fact]
+        public void ALongFrameIsCutToTheRecordAndAnOverrunDropsTheWaitingBytes()
+        {
+            TestHost.Init();
+            FLBB.init();
+            new StructQueue();
+
+            Board.ToProgram("COM5", Encoding.ASCII.GetBytes(new string('x', 600) + "\r\n"));
+            Assert.Equal(new string('x', 512), NextFLBBRecord());
+
+            Board.ToProgram("COM5", Encoding.ASCII.GetBytes("12/13" + new string('y', 2100)));
+            Assert.Equal("Error: FLBB EH Message Overrun", NextFLBBRecord());
+
+            Board.ToProgram("COM5", Encoding.ASCII.GetBytes("12/13/26\t21:00:00\t695\t120\t700\t95\t555\r\n"));
+            Assert.Equal("12/13/26\t21:00:00\t695\t120\t700\t95\t555", NextFLBBRecord());
         }
     }
 
@@ -197,6 +260,7 @@ namespace CPF.Tests
             EngrLogger.writeToColumns(new StringBuilder("a lone comment"));
             EngrLogger.writeToColumns(EngrLogger.ColumnNums.pressure, 12.5, EngrLogger.ColumnNums.comment, new StringBuilder("paired"),
                 EngrLogger.ColumnNums.dateTime, new DateTime(2026, 5, 4, 3, 2, 1), EngrLogger.ColumnNums.state, Program.CPFState);
+            EngrLogger.writeToColumns(EngrLogger.ColumnNums.comment, new StringBuilder("undated"), EngrLogger.ColumnNums.pressure, 1.5);
             ((FileStream)TestHost.GetStatic(typeof(EngrLogger), "logFile")).Flush();
 
             string path = EngrLogger.fileName.ToString();
@@ -210,6 +274,8 @@ namespace CPF.Tests
             Assert.Equal(new[] { "$", "04-May-2026", "03:02:01.000", Program.sbStateNames[(int)Program.CPFState].ToString(), "paired", "12.500000" },
                 paired[0..6]);
             Assert.Equal((int)EngrLogger.ColumnNums.lastColumn + 3, paired.Length);
+            string[] undated = Array.Find(lines, l => l.Contains("\tundated\t")).Split('\t');
+            Assert.Equal(new[] { "$", "", "", "", "undated", "1.500000" }, undated[0..6]);
         }
     }
 

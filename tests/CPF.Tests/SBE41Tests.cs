@@ -1,6 +1,9 @@
 using System;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 using CPF;
+using Host;
 using MissionClass;
 using Xunit;
 
@@ -75,6 +78,29 @@ namespace CPF.Tests
                 return SBE41.waitForResponse(SBE41.commands.ds) == 1;
             }, 5000));
             Assert.False(SBE41.waitingForResponse);
+        }
+
+        [Fact]
+        public void TheFastPressureCycleAsksOnceInThreeSeconds()
+        {
+            Instruments.SBE41Ready();
+            Silent ctd = new Silent();
+            Board.SetFarEnd("COM4", ctd);
+            string written;
+            try
+            {
+                SBE41.restartTimer(0, 3000);
+                Thread.Sleep(2500);
+                lock (ctd.Written)
+                    written = ctd.Written.ToString();
+                SBE41.stopTimer();
+                Assert.True(TestHost.WaitFor(() => SBE41.SBE41TimerStopped, 5000));
+            }
+            finally
+            {
+                Board.SetFarEnd("COM4", new SBE41Ctd());
+            }
+            Assert.Single(Regex.Matches(written, "fp\r"));
         }
     }
 }

@@ -49,6 +49,30 @@ namespace CPF.Tests
         }
 
         [Fact]
+        public void AnOptodeLineIsTheReplyOnlyWhenItHoldsTheExpectedText()
+        {
+            Optode.expectedResponseLength = 12;
+            System.Text.Encoding.ASCII.GetBytes("Product Name").CopyTo(Optode.expectedResponse, 0);
+            Optode.waitingForResponse = true;
+            Optode.gotResponse = false;
+            try
+            {
+                TestHost.Enqueue(StructQueue.QRecordType.Optode, "Serial Number\t4330\t1207\t1207\r\n");
+                TestHost.ProcessQueue();
+                Assert.False(Optode.gotResponse);
+
+                TestHost.Enqueue(StructQueue.QRecordType.Optode, "Product Name\t4330\t1207\tOxygen Optode\r\n");
+                TestHost.Enqueue(StructQueue.QRecordType.Optode, "Interval\t4330\t1207\t2.000000E+00\r\n");
+                TestHost.ProcessQueue();
+                Assert.True(Optode.gotResponse);
+            }
+            finally
+            {
+                Optode.waitingForResponse = false;
+            }
+        }
+
+        [Fact]
         public void BellowsPastTheUpperLimitWhileExtendingStopTheMotor()
         {
             Elmo.extendBellows(5000);

@@ -51,6 +51,23 @@ namespace CPF.Tests
         }
 
         [Fact]
+        public void AFullQueueRecordsTheLossInPlaceOfItsOldestRecord()
+        {
+            TestHost.Init();
+            StructQueue queue = new StructQueue();
+            for (int i = 0; i <= 8192; i++)
+                queue.Enqueue(Record(i, "x"));
+
+            Assert.Equal(8192, queue.Count);
+            Assert.Equal(1, queue.Dequeue().returnCode);
+            StructQueue.qStruct last = queue.Dequeue();
+            while (queue.Count > 0)
+                last = queue.Dequeue();
+            Assert.Equal(StructQueue.QRecordType.StructQueue, last.qRecordType);
+            Assert.StartsWith("Enqueue Error: Queue full", Encoding.UTF8.GetString(last.byteArray));
+        }
+
+        [Fact]
         public void DequeueOfAnEmptyQueueThrows()
         {
             StructQueue queue = new StructQueue();
